@@ -119,6 +119,15 @@ namespace 錄音程式2
             bitrateComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = StringTable.GetString23(), Tag = StringTable.GetString23() });
             bitrateComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = StringTable.GetString24(), Tag = StringTable.GetString24() });
 
+            // The VBR range offers the same kbps values below and above, the defaults among them.
+            minBitrateComboBox.Items.Clear();
+            maxBitrateComboBox.Items.Clear();
+            foreach (string kbps in new[] { StringTable.GetString7(), StringTable.GetString3(), StringTable.GetString8(), StringTable.GetString23(), StringTable.GetString24() })
+            {
+                minBitrateComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = kbps, Tag = kbps });
+                maxBitrateComboBox.Items.Add(new System.Windows.Controls.ComboBoxItem { Content = kbps, Tag = kbps });
+            }
+
             bitsPerSampleComboBox.Items.Clear();
             // As with channels, only the Content changes with the language, and the three Tags
             // stay fixed.

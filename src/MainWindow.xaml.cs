@@ -336,6 +336,9 @@ namespace 錄音程式2
                 durationColumn.Header = StringTable.GetString110();
                 dateColumn.Header = StringTable.GetString111();
                 sizeColumn.Header = StringTable.GetString112();
+                renameMenuItem.Header = StringTable.GetString180();
+                deleteMenuItem.Header = StringTable.GetString190();
+                moveMenuItem.Header = StringTable.GetString230();
                 UpdateRecordButton();
             }
             else
@@ -351,6 +354,9 @@ namespace 錄音程式2
                 durationColumn.Header = StringTable.GetString118();
                 dateColumn.Header = StringTable.GetString119();
                 sizeColumn.Header = StringTable.GetString120();
+                renameMenuItem.Header = StringTable.GetString179();
+                deleteMenuItem.Header = StringTable.GetString189();
+                moveMenuItem.Header = StringTable.GetString229();
                 UpdateRecordButton();
             }
             RefreshDevices();
@@ -590,6 +596,7 @@ namespace 錄音程式2
             recordStartButton.IsEnabled = false;
             Title = language == StringTable.GetString9() ? StringTable.GetString157() : StringTable.GetString156();
             StopAll(true);
+            RefreshDevices();
             recordStartButton.IsEnabled = true;
             Title = language == StringTable.GetString9() ? StringTable.GetString106() : StringTable.GetString158();
             MessageBox.Show(language == StringTable.GetString9() ? StringTable.GetString160() : StringTable.GetString159(), StringTable.GetString161(), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -1043,17 +1050,22 @@ namespace 錄音程式2
 
             if (aacProvider != null && !isRecordingPaused)
             {
-                // The AAC provider was created as 16-bit, so floats are always converted to 16-bit
-                // PCM here, whatever the capture depth.
-                byte[] pcm16 = new byte[sampleCount * 2];
+                // The AAC provider was created as 16-bit stereo, so floats are always converted to
+                // 16-bit PCM here, whatever the capture depth, and each mono sample goes to both
+                // channels.
+                int copies = waveFormat.Channels == 1 ? 2 : 1;
+                byte[] pcm16 = new byte[sampleCount * 2 * copies];
                 for (int k = 0; k < sampleCount; k++)
                 {
                     float v = samples[k];
                     if (v > 1.0f) v = 1.0f;
                     if (v < -1.0f) v = -1.0f;
                     byte[] bytes = BitConverter.GetBytes((short)(v * 32767));
-                    pcm16[k * 2] = bytes[0];
-                    pcm16[k * 2 + 1] = bytes[1];
+                    for (int c = 0; c < copies; c++)
+                    {
+                        pcm16[(k * copies + c) * 2] = bytes[0];
+                        pcm16[(k * copies + c) * 2 + 1] = bytes[1];
+                    }
                 }
                 aacProvider.AddData(pcm16, 0, pcm16.Length);
             }
@@ -1125,7 +1137,7 @@ namespace 錄音程式2
 
             try
             {
-                audioReader = new AudioFileReader(filePath);
+                audioReader = new AudioFileReader(filePath) { Volume = volumeGain };
                 player = new WaveOutEvent();
                 // The visualizer wrapper feeds played samples into the same ring buffer the
                 // capture path uses.
@@ -1643,10 +1655,11 @@ namespace 錄音程式2
             DrawSpectrumGrid(spectrumCanvasRight, w, h, false);
 
             int fftSize = 1024;
-            // The bin-to-frequency mapping assumes 44100 Hz unless loopback is active. Microphone
-            // capture and playback at other rates will report scaled pitches.
+            // Bins are turned into Hz at the rate of the capture or of the playing file.
             double rate = 44100.0;
             if (loopbackCapture != null) rate = loopbackCapture.WaveFormat.SampleRate;
+            else if (micCapture != null) rate = micCapture.WaveFormat.SampleRate;
+            else if (audioReader != null) rate = audioReader.WaveFormat.SampleRate;
 
             if (micCapture != null || loopbackCapture != null || player != null)
             {
@@ -1661,10 +1674,9 @@ namespace 錄音程式2
                 Complex[] left = new Complex[fftSize], right = new Complex[fftSize];
                 for (int j = 0; j < fftSize; j++)
                 {
-                    // The FFT window reads every fourth slot, i.e. every second stereo frame. With
-                    // fftSize 1024 that spans 4096 slots, which is twice the 2048-slot ring, so
-                    // the window wraps around the buffer.
-                    int first = (index - (fftSize - j) * 4) % 2048;
+                    // The FFT window steps one stereo frame (two slots) per point, so its 1024
+                    // points fill the 2048-slot ring exactly.
+                    int first = (index - (fftSize - j) * 2) % 2048;
                     if (first < 0) first += 2048;
                     int second = (first + 1) % 2048;
                     float sampleL = snapshot[first] / 32768f;
