@@ -104,8 +104,8 @@ namespace NAudio.Lame
             byte[] mp3 = new byte[7200];
             int written = lame_encode_flush(lame, mp3, mp3.Length);
             if (written > 0) output.Write(mp3, 0, written);
-            // With VBR, LAME left an empty frame at the start for the final tag that tells players
-            // the length.
+            // LAME left an empty frame at the start for the final Xing (VBR) or Info (CBR) tag,
+            // which tells players the length.
             int tagSize = (int)lame_get_lametag_frame(lame, mp3, (UIntPtr)mp3.Length);
             if (tagSize > 0 && tagSize <= mp3.Length)
             {
