@@ -60,7 +60,7 @@ namespace 錄音程式2
 
         WasapiCapture? micCapture; WaveOutEvent? player; AudioFileReader? audioReader; WasapiLoopbackCapture? loopbackCapture;
         WaveFileWriter? waveWriter; LameMP3FileWriter? mp3Writer; Process? encoderProcess;
-        MediaFoundationEncoder? aacEncoder; BlockingWaveProvider? aacProvider; CancellationTokenSource? encodeCts; Task? encodeTask;
+        MediaFoundationEncoder? aacEncoder; BlockingWaveProvider? aacProvider; CancellationTokenSource? encodeCts; Task? encodeTask; Task? aacTask;
         ConcurrentQueue<AudioBufferPacket> packetQueue = new ConcurrentQueue<AudioBufferPacket>();
         short[] visualBuffer = new short[2048]; int visualIndex; readonly object visualLock = new object();
         float levelLeft, levelRight;
@@ -622,16 +622,17 @@ namespace 錄音程式2
                 try { micCapture.StopRecording(); } catch { }
                 micCapture.DataAvailable -= OnDataAvailable; micCapture.Dispose(); micCapture = null;
             }
+            highPassLeft = highPassRight = lowPassLeft = lowPassRight = peakLeft = peakRight = null;
 
             // Completing the provider lets the AAC encoder reach end of stream. Cancel then stops
-            // the loop, and Wait(3000) caps how long closing can block.
+            // the loop, and the 3000 ms cap limits how long closing can block on both tasks.
             if (aacProvider != null) aacProvider.Complete();
             if (encodeCts != null)
             {
                 encodeCts.Cancel();
-                encodeTask?.Wait(3000);
+                Task.WaitAll(new[] { encodeTask!, aacTask ?? Task.CompletedTask }, 3000);
                 encodeCts.Dispose();
-                encodeCts = null; encodeTask = null;
+                encodeCts = null; encodeTask = null; aacTask = null;
             }
             // Leftover packets are discarded so they cannot go into the next recording.
             while (packetQueue.TryDequeue(out _)) { }
@@ -756,19 +757,17 @@ namespace 錄音程式2
                         int aacBitrate = int.Parse(bitrate) * 1000;
                         var mediaType = MediaFoundationEncoder.SelectMediaType(AudioSubtypes.MFAudioFormat_AAC, waveFormat, aacBitrate);
                         aacEncoder = new MediaFoundationEncoder(mediaType);
-                        encodeCts = new CancellationTokenSource();
                         var encoder = aacEncoder;
                         var provider = aacProvider;
-                        encodeTask = Task.Run(() =>
+                        aacTask = Task.Run(() =>
                         {
                             try { encoder.Encode(outPath, provider); }
                             catch (Exception ex) { File.WriteAllText(StringTable.GetString228(), ex.ToString()); }
                             finally { encoder.Dispose(); }
-                        }, encodeCts.Token);
+                        });
                     }
-                    // This runs for every non-WAV format, including AAC. For AAC it replaces the
-                    // CancellationTokenSource assigned just above, so StopAll cancels only the
-                    // loop's token.
+                    // This runs for every non-WAV format, including AAC. StopAll cancels the loop
+                    // and waits for it and for the AAC encoder task.
                     encodeCts = new CancellationTokenSource();
                     encodeTask = Task.Run(() => EncodeLoop(encodeCts.Token), encodeCts.Token);
                 }
@@ -921,8 +920,8 @@ namespace 錄音程式2
 
             float peakL = 0, peakR = 0;
 
-            // Filters are created lazily at the device's own rate and are then kept. If the rate
-            // changes later, the existing coefficients are still used.
+            // Filters are created lazily at the device's own rate. StopAll drops them, so the next
+            // capture creates them again at its rate.
             if (noiseFilterOn || eqFilterOn)
             {
                 if (highPassLeft == null)
@@ -1583,6 +1582,7 @@ namespace 錄音程式2
 
             int points = (int)w;
             if (points < 120) points = 120;
+            if (points > 512) points = 512;
             double step = w / points;
 
             if (micCapture != null || loopbackCapture != null || player != null)
@@ -1598,9 +1598,8 @@ namespace 錄音程式2
                 {
                     double x = j * step;
                     // Going back (points - j) * 4 slots steps two stereo frames per plotted point.
-                    // With 120 points that reaches back 480 slots, but a canvas wider than 512
-                    // pixels reaches past 2048 and wraps around the ring. The modulo and the +2048
-                    // correction keep the index in range.
+                    // At most 512 points reach back the whole 2048-slot ring and no further. The
+                    // modulo and the +2048 correction keep the index in range.
                     int first = (index - (points - j) * 4) % 2048;
                     if (first < 0) first += 2048;
                     int second = (first + 1) % 2048;
