@@ -65,6 +65,7 @@ namespace 錄音程式2
         short[] visualBuffer = new short[2048]; int visualIndex; readonly object visualLock = new object();
         float levelLeft, levelRight;
         string outputFolder = StringTable.GetString64(), settingsPath = StringTable.GetString64();
+        string loopbackDeviceId = StringTable.GetString64();
         Stopwatch recordWatch = new Stopwatch(); TimeSpan recordedOffset = TimeSpan.Zero;
         bool isRecordingPaused, isMonitoring, isRecording, isPlaybackPaused, isSeeking, noiseFilterOn, eqFilterOn, isRefreshingDevices;
         Storyboard? noiseFilterPulse, eqFilterPulse, recordPulse, playPulse;
@@ -179,7 +180,7 @@ namespace 錄音程式2
             // torn down.
             CompositionTarget.Rendering -= OnRendering;
             if (recordWatch.IsRunning) recordWatch.Stop();
-            StopCapture();
+            StopAll(true);
             if (player != null) { player.Stop(); player.Dispose(); }
             if (audioReader != null) audioReader.Dispose();
             if (micCapture != null) { micCapture.StopRecording(); micCapture.Dispose(); }
@@ -532,6 +533,7 @@ namespace 錄音程式2
                 try
                 {
                     loopbackCapture = new WasapiLoopbackCapture();
+                    loopbackDeviceId = WasapiLoopbackCapture.GetDefaultLoopbackCaptureDevice().ID;
                     loopbackCapture.DataAvailable += OnDataAvailable;
                     loopbackCapture.StartRecording();
                     isMonitoring = true;
@@ -561,6 +563,7 @@ namespace 錄音程式2
                 {
                     string message = language == StringTable.GetString9() ? StringTable.GetString155() + ex.Message : StringTable.GetString154() + ex.Message;
                     File.WriteAllText(StringTable.GetString153(), message);
+                    micCapture = null;
                 }
             }
         }
@@ -593,6 +596,14 @@ namespace 錄音程式2
         void OnDeviceLost()
         {
             if (!isRecording && !isMonitoring) return;
+            // The messages come for every device. While the device in use is still active only the
+            // list is refreshed, so the capture goes on and a new device can be chosen.
+            try
+            {
+                string deviceId = loopbackCapture != null ? loopbackDeviceId : SelectedDeviceId();
+                if (new MMDeviceEnumerator().GetDevice(deviceId).State == DeviceState.Active) { RefreshDevices(); return; }
+            }
+            catch { }
             recordStartButton.IsEnabled = false;
             Title = language == StringTable.GetString9() ? StringTable.GetString157() : StringTable.GetString156();
             StopAll(true);
@@ -662,7 +673,7 @@ namespace 錄音程式2
             if (wasRecording) LoadRecordings();
 
             // Monitoring restarts only after a recording. On device loss suppressMonitoring stops
-            // it from reopening a missing device.
+            // it from reopening a missing device, and on close from opening one again.
             if (!suppressMonitoring && wasRecording) StartMonitoring();
         }
 
@@ -700,6 +711,7 @@ namespace 錄音程式2
                 if (deviceId == StringTable.GetString124())
                 {
                     loopbackCapture = new WasapiLoopbackCapture();
+                    loopbackDeviceId = WasapiLoopbackCapture.GetDefaultLoopbackCaptureDevice().ID;
                     loopbackCapture.DataAvailable += OnDataAvailable;
                     captureRate = loopbackCapture.WaveFormat.SampleRate;
                 }
