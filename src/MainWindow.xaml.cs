@@ -183,7 +183,6 @@ namespace 錄音程式2
             StopAll(true);
             if (player != null) { player.Stop(); player.Dispose(); }
             if (audioReader != null) audioReader.Dispose();
-            if (micCapture != null) { micCapture.StopRecording(); micCapture.Dispose(); }
             try { MediaFoundationApi.Shutdown(); } catch { }
             Close();
         }
