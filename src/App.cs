@@ -5,7 +5,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using System.Windows.Threading;
 
 #nullable enable
 namespace 錄音程式2
@@ -14,7 +13,7 @@ namespace 錄音程式2
   {
     protected override void OnStartup(StartupEventArgs e)
     {
-      AppDomain.CurrentDomain.UnhandledException += (UnhandledExceptionEventHandler) ((s, args) =>
+      AppDomain.CurrentDomain.UnhandledException += (s, args) =>
       {
         try
         {
@@ -23,8 +22,8 @@ namespace 錄音程式2
         catch
         {
         }
-      });
-      this.DispatcherUnhandledException += (DispatcherUnhandledExceptionEventHandler) ((s, args) =>
+      };
+      this.DispatcherUnhandledException += (s, args) =>
       {
         try
         {
@@ -34,7 +33,7 @@ namespace 錄音程式2
         {
         }
         args.Handled = true;
-      });
+      };
       base.OnStartup(e);
     }
 
