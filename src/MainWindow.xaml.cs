@@ -36,11 +36,10 @@ namespace 錄音程式2
             /// These are row objects for the recordings list. All values are preformatted display
             /// strings.
             /// </summary>
-            public string Name { get => name; set => name = value; }
-            public string Duration { get => duration; set => duration = value; }
-            public string Date { get => date; set => date = value; }
-            public string Size { get => size; set => size = value; }
-            string name = StringTable.GetString64(), duration = StringTable.GetString64(), date = StringTable.GetString64(), size = StringTable.GetString64();
+            public string Name { get; set; } = StringTable.GetString64();
+            public string Duration { get; set; } = StringTable.GetString64();
+            public string Date { get; set; } = StringTable.GetString64();
+            public string Size { get; set; } = StringTable.GetString64();
         }
 
         /// <summary>
@@ -49,9 +48,8 @@ namespace 錄音程式2
         /// </summary>
         public class AudioBufferPacket
         {
-            public float[] FloatBuffer { get => floatBuffer; set => floatBuffer = value; }
-            public int Channels { get => channels; set => channels = value; }
-            float[] floatBuffer = Array.Empty<float>(); int channels;
+            public float[] FloatBuffer { get; set; } = Array.Empty<float>();
+            public int Channels { get; set; }
         }
 
         const int WM_DEVICECHANGE = 537;
