@@ -659,7 +659,7 @@ namespace 錄音程式2
             bool wasRecording = isRecording;
             isMonitoring = false; isRecording = false;
             recordStartButton.IsEnabled = true; pausePlaybackButton.IsEnabled = false; stopPlaybackButton.IsEnabled = false;
-            deviceComboBox.IsEnabled = true; clearButton.IsEnabled = true; recordButton.IsEnabled = true;
+            deviceComboBox.IsEnabled = true; formatButton.IsEnabled = true; recordButton.IsEnabled = true;
             UpdateRecordButton();
             recordButton.Style = (Style)FindResource(StringTable.GetString162());
             recordStartButton.Style = (Style)FindResource(StringTable.GetString163());
@@ -789,7 +789,7 @@ namespace 錄音程式2
                 recordedOffset = TimeSpan.Zero;
                 recordWatch.Restart();
                 recordStartButton.IsEnabled = false; pausePlaybackButton.IsEnabled = true; stopPlaybackButton.IsEnabled = true;
-                deviceComboBox.IsEnabled = false; clearButton.IsEnabled = false;
+                deviceComboBox.IsEnabled = false; formatButton.IsEnabled = false;
                 recordButton.IsEnabled = false;
                 recordPulse?.Begin();
                 UpdateRecordButton();
