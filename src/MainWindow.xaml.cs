@@ -2038,44 +2038,44 @@ namespace 錄音程式2
                         {
                             for (int j = 0; j < sampleCount; j += 2)
                             {
-                                float l = packet.FloatBuffer[j];
-                                float rr = packet.FloatBuffer[j + 1];
-                                if (l > 1f) l = 1f; if (l < -1f) l = -1f;
-                                if (rr > 1f) rr = 1f; if (rr < -1f) rr = -1f;
+                                float left = packet.FloatBuffer[j];
+                                float right = packet.FloatBuffer[j + 1];
+                                if (left > 1f) left = 1f; if (left < -1f) left = -1f;
+                                if (right > 1f) right = 1f; if (right < -1f) right = -1f;
 
-                                int ci = j / 2;
+                                int frame = j / 2;
                                 if (bits == 16)
                                 {
-                                    short vL = (short)(l * 32767);
-                                    short vR = (short)(rr * 32767);
-                                    pcm[ci * 4] = (byte)(vL & 0xFF);
-                                    pcm[ci * 4 + 1] = (byte)((vL >> 8) & 0xFF);
-                                    pcm[ci * 4 + 2] = (byte)(vR & 0xFF);
-                                    pcm[ci * 4 + 3] = (byte)((vR >> 8) & 0xFF);
+                                    short vL = (short)(left * 32767);
+                                    short vR = (short)(right * 32767);
+                                    pcm[frame * 4] = (byte)(vL & 0xFF);
+                                    pcm[frame * 4 + 1] = (byte)((vL >> 8) & 0xFF);
+                                    pcm[frame * 4 + 2] = (byte)(vR & 0xFF);
+                                    pcm[frame * 4 + 3] = (byte)((vR >> 8) & 0xFF);
                                 }
                                 else if (bits == 24)
                                 {
-                                    int vL = (int)(l * 8388607f);
-                                    int vR = (int)(rr * 8388607f);
-                                    pcm[ci * 6] = (byte)(vL & 0xFF);
-                                    pcm[ci * 6 + 1] = (byte)((vL >> 8) & 0xFF);
-                                    pcm[ci * 6 + 2] = (byte)((vL >> 16) & 0xFF);
-                                    pcm[ci * 6 + 3] = (byte)(vR & 0xFF);
-                                    pcm[ci * 6 + 4] = (byte)((vR >> 8) & 0xFF);
-                                    pcm[ci * 6 + 5] = (byte)((vR >> 16) & 0xFF);
+                                    int vL = (int)(left * 8388607f);
+                                    int vR = (int)(right * 8388607f);
+                                    pcm[frame * 6] = (byte)(vL & 0xFF);
+                                    pcm[frame * 6 + 1] = (byte)((vL >> 8) & 0xFF);
+                                    pcm[frame * 6 + 2] = (byte)((vL >> 16) & 0xFF);
+                                    pcm[frame * 6 + 3] = (byte)(vR & 0xFF);
+                                    pcm[frame * 6 + 4] = (byte)((vR >> 8) & 0xFF);
+                                    pcm[frame * 6 + 5] = (byte)((vR >> 16) & 0xFF);
                                 }
                                 else if (bits == 32)
                                 {
-                                    int vL = (int)(l * 2147483647f);
-                                    int vR = (int)(rr * 2147483647f);
-                                    pcm[ci * 8] = (byte)(vL & 0xFF);
-                                    pcm[ci * 8 + 1] = (byte)((vL >> 8) & 0xFF);
-                                    pcm[ci * 8 + 2] = (byte)((vL >> 16) & 0xFF);
-                                    pcm[ci * 8 + 3] = (byte)((vL >> 24) & 0xFF);
-                                    pcm[ci * 8 + 4] = (byte)(vR & 0xFF);
-                                    pcm[ci * 8 + 5] = (byte)((vR >> 8) & 0xFF);
-                                    pcm[ci * 8 + 6] = (byte)((vR >> 16) & 0xFF);
-                                    pcm[ci * 8 + 7] = (byte)((vR >> 24) & 0xFF);
+                                    int vL = (int)(left * 2147483647f);
+                                    int vR = (int)(right * 2147483647f);
+                                    pcm[frame * 8] = (byte)(vL & 0xFF);
+                                    pcm[frame * 8 + 1] = (byte)((vL >> 8) & 0xFF);
+                                    pcm[frame * 8 + 2] = (byte)((vL >> 16) & 0xFF);
+                                    pcm[frame * 8 + 3] = (byte)((vL >> 24) & 0xFF);
+                                    pcm[frame * 8 + 4] = (byte)(vR & 0xFF);
+                                    pcm[frame * 8 + 5] = (byte)((vR >> 8) & 0xFF);
+                                    pcm[frame * 8 + 6] = (byte)((vR >> 16) & 0xFF);
+                                    pcm[frame * 8 + 7] = (byte)((vR >> 24) & 0xFF);
                                 }
                             }
                         }
