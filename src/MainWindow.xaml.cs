@@ -759,7 +759,7 @@ namespace 錄音程式2
                     }
                     else if (format == StringTable.GetString13())
                     {
-                        var waveFormat = new WaveFormat(captureRate, 2);
+                        var waveFormat = new WaveFormat(captureRate, channelCount);
                         aacProvider = new BlockingWaveProvider(waveFormat);
                         // The bitrate setting is in kbps and Media Foundation expects bits per
                         // second, so 128 becomes 128000.
@@ -1596,11 +1596,11 @@ namespace 錄音程式2
 
             if (micCapture != null || loopbackCapture != null || player != null)
             {
-                short[] snapshot = new short[2048];
+                short[] snapshot = new short[visualBuffer.Length];
                 int index = 0;
                 lock (visualLock)
                 {
-                    Array.Copy(visualBuffer, snapshot, 2048);
+                    Array.Copy(visualBuffer, snapshot, snapshot.Length);
                     index = visualIndex;
                 }
                 for (int j = 0; j < points; j++)
@@ -1609,9 +1609,9 @@ namespace 錄音程式2
                     // Going back (points - j) * 4 slots steps two stereo frames per plotted point.
                     // At most 512 points reach back the whole 2048-slot ring and no further. The
                     // modulo and the +2048 correction keep the index in range.
-                    int first = (index - (points - j) * 4) % 2048;
-                    if (first < 0) first += 2048;
-                    int second = (first + 1) % 2048;
+                    int first = (index - (points - j) * 4) % snapshot.Length;
+                    if (first < 0) first += snapshot.Length;
+                    int second = (first + 1) % snapshot.Length;
                     float offsetL = snapshot[first] / 32768f * (float)(h / 4) * 1.5f;
                     float offsetR = snapshot[second] / 32768f * (float)(h / 4) * 1.5f;
 
@@ -1671,11 +1671,11 @@ namespace 錄音程式2
 
             if (micCapture != null || loopbackCapture != null || player != null)
             {
-                short[] snapshot = new short[2048];
+                short[] snapshot = new short[visualBuffer.Length];
                 int index = 0;
                 lock (visualLock)
                 {
-                    Array.Copy(visualBuffer, snapshot, 2048);
+                    Array.Copy(visualBuffer, snapshot, snapshot.Length);
                     index = visualIndex;
                 }
 
@@ -1684,9 +1684,9 @@ namespace 錄音程式2
                 {
                     // The FFT window steps one stereo frame (two slots) per point, so its 1024
                     // points fill the 2048-slot ring exactly.
-                    int first = (index - (fftSize - j) * 2) % 2048;
-                    if (first < 0) first += 2048;
-                    int second = (first + 1) % 2048;
+                    int first = (index - (fftSize - j) * 2) % snapshot.Length;
+                    if (first < 0) first += snapshot.Length;
+                    int second = (first + 1) % snapshot.Length;
                     float sampleL = snapshot[first] / 32768f;
                     float sampleR = snapshot[second] / 32768f;
                     float window = (float)FastFourierTransform.HammingWindow(j, fftSize);
