@@ -52,9 +52,9 @@ namespace 錄音程式2
             public int Channels { get; set; }
         }
 
-        const int WM_DEVICECHANGE = 537;
-        const int DBT_DEVICEREMOVECOMPLETE = 32772;
-        const int DBT_DEVNODES_CHANGED = 7;
+        const int WM_DEVICECHANGE = 0x0219;
+        const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
+        const int DBT_DEVNODES_CHANGED = 0x0007;
 
         WasapiCapture? micCapture; WaveOutEvent? player; AudioFileReader? audioReader; WasapiLoopbackCapture? loopbackCapture;
         WaveFileWriter? waveWriter; LameMP3FileWriter? mp3Writer; Process? encoderProcess;
