@@ -198,7 +198,7 @@ namespace 錄音程式2
         {
             SelectCurrentItem(formatComboBox, SelectedFormat);
             SelectCurrentItem(sampleRateComboBox, SelectedSampleRate);
-            SelectCurrentItem(channelsComboBox, SelectedChannels);  // 使用 SelectedChannels
+            SelectCurrentItem(channelsComboBox, SelectedChannels);
             SelectCurrentItem(bitrateComboBox, SelectedBitrate);
             SelectCurrentItem(bitsPerSampleComboBox, SelectedBitsPerSample);
             vbrCheckBox.IsChecked = SelectedEnableVBR;
@@ -357,8 +357,8 @@ namespace 錄音程式2
             // controls, so a disabled field still returns its last selection.
             SelectedFormat = (formatComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString2();
             SelectedBitrate = (bitrateComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString3();
-            SelectedChannels = (channelsComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString4();  // 使用固定值
-            SelectedSampleRate = (sampleRateComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString5();  // 使用固定值
+            SelectedChannels = (channelsComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString4();
+            SelectedSampleRate = (sampleRateComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString5();
             SelectedBitsPerSample = (bitsPerSampleComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString6();
             SelectedEnableVBR = vbrCheckBox.IsChecked ?? false;
             SelectedMinBitrate = (minBitrateComboBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() ?? StringTable.GetString7();
