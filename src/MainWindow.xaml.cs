@@ -1365,7 +1365,7 @@ namespace 錄音程式2
                 // content. Otherwise a shrunken height would overwrite the saved one.
                 if (SizeToContent == SizeToContent.Manual)
                     savedHeight = Height;
-                visualizerRow.Height = new GridLength(0);
+                recordingsRow.Height = new GridLength(0);
                 advancedBorder.Visibility = Visibility.Collapsed;
                 SizeToContent = SizeToContent.Height;
             }
@@ -1373,7 +1373,7 @@ namespace 錄音程式2
             {
                 SizeToContent = SizeToContent.Manual;
                 Height = savedHeight;
-                visualizerRow.Height = new GridLength(1, GridUnitType.Star);
+                recordingsRow.Height = new GridLength(1, GridUnitType.Star);
                 advancedBorder.Visibility = Visibility.Visible;
             }
         }
